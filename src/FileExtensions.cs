@@ -25,7 +25,7 @@ namespace DraroVia
 			return GetFileInfo(path)?.LastWriteTime ?? DateTime.MinValue;
 		}
 
-		public static string GetFileMD5(string path)
+		public static string GetFileMD5(this string path)
 		{
 			try
 			{

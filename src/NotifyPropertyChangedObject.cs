@@ -85,6 +85,11 @@ namespace DraroVia
             return false;
         }
 
+        protected Boolean SetPropertyValue<T>(T value, [CallerMemberName] string propertyName = "")
+        {
+            return this.SetPropertyValue((Object)value, propertyName);
+        }
+
         /// <summary>
         /// Stores the value without raising PropertyChanged; boxed values compare by reference, so
         /// equal value types still count as a change.

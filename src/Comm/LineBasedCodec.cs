@@ -132,4 +132,32 @@ namespace DraroVia.Comm
             return false;
         }
     }
+
+    /// <summary>
+    /// Pairs the line-based encoder and decoder of one delimiter, CRLF by default.
+    /// </summary>
+    public sealed class LineBasedFrameBuilder : IFrameBuilder
+    {
+        /// <summary>
+        /// Creates a new instance.
+        /// </summary>
+        public LineBasedFrameBuilder()
+            : this(LineDelimiter.CRLF)
+        {
+        }
+
+        /// <summary>
+        /// Creates a new instance.
+        /// </summary>
+        /// <param name="delimiter"></param>
+        public LineBasedFrameBuilder(LineDelimiter delimiter)
+        {
+            this.Encoder = new LineBasedFrameEncoder(delimiter);
+            this.Decoder = new LineBasedFrameDecoder(delimiter);
+        }
+
+        public IFrameEncoder Encoder { get; private set; }
+
+        public IFrameDecoder Decoder { get; private set; }
+    }
 }

@@ -102,7 +102,7 @@ namespace DraroVia.Device
             {
                 SendCommand(new string[]
                 {
-                    $":CALCulate{chID}:TRACe{measID}:DEFine {para.ToString()}",
+                    $":CALCulate{chID}:PARameter{measID}:DEFine {para.ToString()}",
                     $":CALCulate{chID}:TRACe{measID}:FORMat {ParseSParaFormat(format)}"
                 });
                 return true;
@@ -448,22 +448,6 @@ namespace DraroVia.Device
             }
         }
         #endregion
-
-        public override Task<bool> StartDeviceAsync()
-        {
-            return Task.Run(() =>
-            {
-                try
-                {
-                    Communicator.Connect();
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    return false;
-                }
-            });
-        }
 
         public override bool LoadState(params string[] pathItems)
         {

@@ -854,7 +854,7 @@ namespace DraroVia.Device
             else
             {
                 tmp.Add($":DISPlay:WINDow{chID}:TITLe:DATA '{EscapeScpiString(channel.Description)}'");
-                tmp.Add($":DISPlay:WINDow{chID}:TITLe:STATe OFF");
+                tmp.Add($":DISPlay:WINDow{chID}:TITLe:STATe ON");
             }
 
             // The channel is left running continuously.
@@ -914,7 +914,7 @@ namespace DraroVia.Device
 
             // Parameters from traces
             // Only returns the first window.
-            trace.WindowID = VisaComm.QueryInt($":SYSTem:MEASure{trace.MeasID}:WINDow?");
+            trace.WindowID = VisaComm.QueryInt($":SYSTem:MEASurement{trace.MeasID}:WINDow?");
 
             // Only returns the first trace.
             trace.TraceID = VisaComm.QueryInt($":SYSTem:MEASurement{trace.MeasID}:TRACe?");

@@ -111,13 +111,11 @@ namespace DraroVia.Device
             return true;
         }
 
-        /// <summary>
-        /// Unlike StartDevice, this path does not change DeviceStarted.
-        /// </summary>
         public async override Task<bool> StartDeviceAsync()
         {
             if(IsSimulate)
             {
+                this.DeviceStarted = true;
                 return true;
             }
 
@@ -129,9 +127,11 @@ namespace DraroVia.Device
             }
             catch (Exception)
             {
+                this.DeviceStarted = false;
                 return false;
             }
 
+            this.DeviceStarted = true;
             return true;
         }
 
@@ -159,11 +159,21 @@ namespace DraroVia.Device
 
         public async override Task TermDeviceAsync()
         {
+            if(IsSimulate)
+            {
+                DeviceStarted = false;
+                return;
+            }
+
             try
             {
                 await _DisconnectAsync();
             }
             catch (Exception) { }
+            finally
+            {
+                DeviceStarted = false;
+            }
         }
 
         public override bool SetupDevice()

@@ -125,9 +125,7 @@ namespace DraroVia.Device
           int ChannelID = (int)(double)mRow["CHANNEL"];
           int TraceID = (int)(double)mRow["TRACE"];
           marker.MarkerID = (int)(double)mRow["MARKER"];
-          // "FREQMHz" keeps a lowercase z, but column names were upper-cased, so this lookup
-          // throws and every marker row is skipped.
-          marker.Freq = (double)mRow["FREQMHz"] * 1000 * 1000;
+          marker.Freq = (double)mRow["FREQMHZ"] * 1000 * 1000;
           rsTraces.FirstOrDefault(x => x.ChannelID == ChannelID && x.TraceID == TraceID)?.Markers.Add(marker);
         }
         catch (Exception) { continue; }

@@ -144,7 +144,7 @@ namespace DraroVia.Device
             try
             {
                 VisaComm.SendCommand(new string[] {
-                    string.Format(":CALCulate{0}:PARameter:SELect,'Trc{1}'", chID, measID),
+                    string.Format(":CALCulate{0}:PARameter:SELect 'Trc{1}'", chID, measID),
                     string.Format(":CALCulate{0}:PARameter:MEASure 'Trc{1}','{2}'", chID, measID, para),
                     string.Format(":CALCulate{0}:FORMat {1}", chID, ParseSParaFormat(format))
                 });
@@ -158,7 +158,7 @@ namespace DraroVia.Device
             if (IsSimulate) return true;
             try
             {
-                this.VisaComm.SendCommand(string.Format(":CALCulate{0}:PARameter:SELect,'Trc{1}';:CALCulate{2}:FORMat {3}",
+                this.VisaComm.SendCommand(string.Format(":CALCulate{0}:PARameter:SELect 'Trc{1}';:CALCulate{2}:FORMat {3}",
                     chID, measID, chID, ParseSParaFormat(format)));
                 return true;
             }
@@ -409,7 +409,7 @@ namespace DraroVia.Device
             {
                 // Channel, trace and measurement IDs in the caller's state are overwritten with
                 // 1-based positions before sending, so the instrument numbering always matches
-                // list order.
+                // list order; each trace goes to its channel's number and window.
                 for (int ci = 0; ci < state.Channels.Count; ci++)
                 {
                     state.Channels[ci].ChannelID = ci + 1;
@@ -417,6 +417,8 @@ namespace DraroVia.Device
                     {
                         state.Channels[ci].Traces[ti].TraceID = ti + 1;
                         state.Channels[ci].Traces[ti].MeasID = ti + 1;
+                        state.Channels[ci].Traces[ti].ChannelID = ci + 1;
+                        state.Channels[ci].Traces[ti].WindowID = ci + 1;
                     }
                 }
                 // Reset and delete-all come first so that only the channels and traces in this
@@ -662,15 +664,12 @@ namespace DraroVia.Device
             cmds.Add(string.Format(":SENSe{0}:FREQuency:STOP {1}", cid, ParseFreq(channel.Stop)));
             cmds.Add(string.Format(":SENSe{0}:BANDwidth:RESolution {1}", cid, channel.IFBW));
             cmds.Add(string.Format(":SOURce{0}:POWer {1}", cid, channel.Power));
+            cmds.Add(string.Format(":SENSe{0}:SWEep:POINts {1}", cid, channel.Points));
             // For a segment sweep the type command is deferred until after the segments are
             // inserted; see below.
             if (channel.SweepType != VnaSweepType.Segment)
             {
                 cmds.Add(string.Format(":SENSe{0}:SWEep:TYPE {1}", cid, ParseSweepType(channel.SweepType)));
-            }
-            else
-            {
-                cmds.Add(string.Format(":SENSe{0}:SWEep:POINts {1}", cid, channel.Points));
             }
             cmds.Add(string.Format(":SENSe{0}:AVERage:STATe {1}", cid, channel.AverageEnable));
             cmds.Add(string.Format(":SENSe{0}:AVERage:COUNt {1}", cid, channel.AverageCount));
@@ -687,7 +686,7 @@ namespace DraroVia.Device
             else
             {
                 cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:DATA '{1}'", cid, channel.Description));
-                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:STATe OFF", cid));
+                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:STATe ON", cid));
             }
             cmds.Add(string.Format(":INITiate{0}:CONTinuous ON", cid));
 

@@ -65,7 +65,7 @@ namespace DraroVia.Xml
                 XmlSerializeInternal2(stream, obj, encoding);
                 // Rewinds the stream before reading back what was just written.
                 stream.Position = 0L;
-                using (StreamReader reader = new StreamReader(stream, encoding))
+                using (StreamReader reader = new StreamReader(stream, encoding ?? DefaultEncoding))
                 {
                     return reader.ReadToEnd();
                 }
