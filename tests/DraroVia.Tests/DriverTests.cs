@@ -375,7 +375,9 @@ namespace DraroVia.Tests
             state.Channels.RemoveAt(1);
             // Limits are per channel here, so a second trace without them would turn them off.
             state.Channels[0].Traces.RemoveAt(1);
+            state.Channels[0].Description = "Filter";
             Assert.True(vna.SetState(state));
+            Assert.Contains(":DISPlay:WINDow1:TITLe:STATe ON", visa.Log);
             Assert.Contains(":CALCulate1:PARameter:SDEFine 'Ch1Tr1','S21'", visa.Log);
             Assert.Contains(":DISPlay:WINDow1:TRACe:EFEed 'Ch1Tr1'", visa.Log);
 
