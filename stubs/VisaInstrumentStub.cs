@@ -101,11 +101,7 @@ namespace Stubs
         /// </summary>
         public void SendData(string command, double[] data, int offset, int size)
         {
-            var parts = command.Split(';');
-            this._Handle(string.Join(";", parts.Take(parts.Length - 1).Where(x => x.Trim().Length > 0)));
-            this._CheckConnected();
-            this.Log.Add(parts.Last().Trim());
-            this._StoredBlocks[Key(parts.Last())] = data.Skip(offset).Take(size).ToArray();
+            this._StoredBlocks[Key(this._HandleAllButLast(command))] = data.Skip(offset).Take(size).ToArray();
         }
 
         public void SendData(IEnumerable<string> commands, double[] data) => this.SendData(commands, data, 0, data.Length);
@@ -128,11 +124,7 @@ namespace Stubs
         /// </summary>
         public double[] QueryDoubleBlock(string command)
         {
-            var parts = command.Split(';');
-            this._Handle(string.Join(";", parts.Take(parts.Length - 1).Where(x => x.Trim().Length > 0)));
-            this._CheckConnected();
-            var query = parts.Last();
-            this.Log.Add(query.Trim());
+            var query = this._HandleAllButLast(command);
             var key = Key(query);
             if (this._StoredBlocks.TryGetValue(key, out var data) || this._ReplyBlocks.TryGetValue(key, out data))
                 return data;
@@ -158,6 +150,19 @@ namespace Stubs
                 answer = this._HandleOne(part);
             }
             return answer;
+        }
+
+        /// <summary>
+        /// Handles the commands before the last ';' and logs the last one, which is returned for
+        /// the caller to handle.
+        /// </summary>
+        private string _HandleAllButLast(string message)
+        {
+            var parts = message.Split(';');
+            this._Handle(string.Join(";", parts.Take(parts.Length - 1)));
+            this._CheckConnected();
+            this.Log.Add(parts.Last().Trim());
+            return parts.Last();
         }
 
         private string _HandleOne(string command)
