@@ -168,8 +168,10 @@ namespace DraroVia
 			}
 
 			// Reading a multi-cell range gives a zero-based object[,] covering only the used
-			// range, so sheet coordinates must be shifted by Dimension.Start.
-			var arr = sheet.Cells[sheet.Dimension.Address].Value as object[,];
+			// range, so sheet coordinates must be shifted by Dimension.Start. A single cell gives
+			// its plain value, which is held in a 1x1 array.
+			var used = sheet.Cells[sheet.Dimension.Address].Value;
+			var arr = used as object[,] ?? new object[,] { { used } };
 
 			var startAddr = sheet.Dimension.Start;
 

@@ -152,9 +152,11 @@ namespace DraroVia
 
                 var input = v.GetInputPort();
                 var output = v.GetOutputPort();
-                // Throws if the matching key was never filled, because GetY returns null for a
-                // missing key.
-                var data = GetY(input, output).ToArray();
+                // A port pair the file holds no data for, e.g. 1-2 in a .s1p file, gives no trace.
+                var y = GetY(input, output);
+                if (y == null)
+                    continue;
+                var data = y.ToArray();
 
                 var trace = new Trace() { Param = v, CustonName = "", Time = DateTime.Now };
                 trace.SetSData(x, data);

@@ -46,8 +46,7 @@ namespace DraroVia
         public double[] SData { get; private set; }
 
         /// <summary>
-        /// Caches the dB view on first read. An empty cache is rebuilt whenever Data is set, but a
-        /// non-empty cache is never refreshed after a later SetSData call.
+        /// Caches the dB view on first read; SetSData drops the cache.
         /// </summary>
         public double[] DB
         {
@@ -69,8 +68,7 @@ namespace DraroVia
         }
 
         /// <summary>
-        /// Follows the same caching rule as DB: once filled, the array stays the same after Data is
-        /// replaced.
+        /// Follows the same caching rule as DB.
         /// </summary>
         public double[] Real
         {
@@ -161,6 +159,7 @@ namespace DraroVia
         /// </summary>
         public void SetSData(double[] axisX, double[] sData)
         {
+            this._DB = this._Real = this._Imag = null;
             // An empty or null axis or data clears the whole trace rather than keeping the old
             // values.
             if (axisX == null || !axisX.Any<double>() || sData == null || !sData.Any<double>())

@@ -28,7 +28,7 @@ namespace DraroVia.Device
                 // :SERVice:PORT:COUNt
                 PortCount = VisaComm.QueryInt(":SERVice:PORT:COUNt?");
                 // :SERVice:SWEep: FREQuency: MINimum / MAXimum
-                string freq = VisaComm.QueryString(":SERVice:SWEep:FREQency:MINimum?").ToLower();
+                string freq = VisaComm.QueryString(":SERVice:SWEep:FREQuency:MINimum?").ToLower();
                 // The limit string carries a unit suffix; a value with no ghz, mhz or khz suffix
                 // leaves MinFreq unchanged.
                 if (freq.Contains("ghz"))
@@ -47,7 +47,7 @@ namespace DraroVia.Device
                     MinFreq = double.Parse(freq) * 1000;
                 }
 
-                freq = VisaComm.QueryString(":SERVice:SWEep:FREQency:MAXimum?").ToLower();
+                freq = VisaComm.QueryString(":SERVice:SWEep:FREQuency:MAXimum?").ToLower();
                 // Same unit handling as the minimum; mhz is checked after ghz, so "ghz" is never
                 // misread.
                 if (freq.Contains("ghz"))

@@ -192,6 +192,9 @@ namespace DraroVia.Device
         /// </summary>
         public override bool TestDeviceConnection()
         {            
+            if (IsSimulate)
+                return IsConnected;
+
             try
             {
                 _TestDeviceConnection();
@@ -207,6 +210,9 @@ namespace DraroVia.Device
 
         public async override Task<bool> TestDeviceConnectionAsync()
         {
+            if (IsSimulate)
+                return IsConnected;
+
             try
             {
                 await _TestDeviceConnectionAsync();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -312,22 +313,22 @@ namespace DraroVia.Device
                  {
                      case VnaQueryDataType.FormattedData:
                          VisaComm.SendData(
-                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA? FDAT", chID, trname, chID),
+                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA FDAT", chID, trname, chID),
                               data);                        
                          break;
                      case VnaQueryDataType.CorrectedData:
                          VisaComm.SendData(
-                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA? SDAT", chID, trname, chID),
+                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA SDAT", chID, trname, chID),
                               data);   
                          break;
                      case VnaQueryDataType.FormattedMemoryData:
                          VisaComm.SendData(
-                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA? FMEM", chID, trname, chID),
+                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA FMEM", chID, trname, chID),
                               data);   
                          break;
                      case VnaQueryDataType.CorrectedMemoryData:
                          VisaComm.SendData(
-                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA? SMEM", chID, trname, chID),
+                              string.Format(":CALCulate{0}:PARameter:SELect '{1}';:CALCulate{2}:DATA SMEM", chID, trname, chID),
                               data);   
                          break;
                  }
@@ -338,35 +339,7 @@ namespace DraroVia.Device
 
         public override bool WriteData(int chID, int trID, VnaQueryDataType dataType, double[] data)
         {
-            if (IsSimulate) return true;
-            try
-            {
-                switch (dataType)
-                {
-                    case VnaQueryDataType.FormattedData:
-                        VisaComm.SendData(
-                             string.Format(":CALCulate{0}:PARameter:SELect;:CALCulate{1}:DATA:FDATA", chID,chID),
-                             data);
-                        break;
-                    case VnaQueryDataType.CorrectedData:
-                        VisaComm.SendData(
-                             string.Format(":CALCulate{0}:PARameter:SELect;:CALCulate{1}:DATA:SDATA", chID, chID),
-                             data);
-                        break;
-                    case VnaQueryDataType.FormattedMemoryData:
-                        VisaComm.SendData(
-                             string.Format(":CALCulate{0}:PARameter:SELect;:CALCulate{1}:DATA:FMEMory", chID, chID),
-                             data);
-                        break;
-                    case VnaQueryDataType.CorrectedMemoryData:
-                        VisaComm.SendData(
-                             string.Format(":CALCulate{0}:PARameter:SELect;:CALCulate{1}:DATA:SMEMory", chID, chID),
-                             data);
-                        break;
-                }
-                return true;
-            }
-            catch (Exception) { return false; }
+            return WriteData(chID, "Trc" + trID, dataType, data);
         }
 
         public override bool TriggerOnceAndWaitUntilDone(int chID)
@@ -467,7 +440,8 @@ namespace DraroVia.Device
             try
             {
                 var seg = this.VisaComm.QueryString(":CONFigure:CHANnel:CATalog?");
-                IDs = seg.Split(',');
+                // The catalog alternates number and name ("1,Ch1,2,Ch2"); only the numbers are IDs.
+                IDs = seg.Split(',').Where((x, i) => i % 2 == 0).ToArray();
                 return true;
             }
             catch (Exception) { IDs = null; return false; }

@@ -23,8 +23,6 @@ namespace DraroVia.Tests
             visa.Reply(":SERVice:PORT:COUNt?", "+4");
             visa.Reply(":SERVice:SWEep:FREQuency:MINimum?", "+1.000E+05");
             visa.Reply(":SERVice:SWEep:FREQuency:MAXimum?", "8.5E9");
-            visa.Reply(":SERVice:SWEep:FREQency:MINimum?", "300 kHz");
-            visa.Reply(":SERVice:SWEep:FREQency:MAXimum?", "8.5 GHz");
             visa.Reply("SOURce:CATalog?", "Port 1,Port 2,Port 3,Port 4");
             visa.Reply(":SYSTem:CAPability:FREQuency:MINimum?", "1E5");
             visa.Reply(":SYSTem:CAPability:FREQuency:MAXimum?", "8.5E9");
@@ -269,7 +267,11 @@ namespace DraroVia.Tests
         [InlineData("ITest485")]
         public void DerivedDriversBuildTheirOwnXAxisAndLimits(string model)
         {
-            var vna = Start(model, out var visa);
+            var vna = Make(model, out var visa);
+            // CY3656B reads limits with units; ITest485 has fixed ones.
+            visa.Reply(":SERVice:SWEep:FREQuency:MINimum?", "300 kHz");
+            visa.Reply(":SERVice:SWEep:FREQuency:MAXimum?", "8.5 GHz");
+            Assert.True(vna.StartDevice());
             Assert.Equal(300e3, vna.MinFreq);
             Assert.Equal(8.5e9, vna.MaxFreq);
 
@@ -398,8 +400,9 @@ namespace DraroVia.Tests
             Assert.Equal(1e9, trace.Markers.Single().Freq);
             Assert.Equal(-3, trace.Limits.Single().YStop);
 
+            visa.Reply(":CONFigure:CHANnel:CATalog?", "1,Ch1,2,Ch2");
             Assert.True(vna.GetChannelIDs(out var ids));
-            Assert.Equal(new[] { "1", "Ch1" }, ids);
+            Assert.Equal(new[] { "1", "2" }, ids);
 
             visa.Log.Clear();
             Assert.True(vna.SetTraceMeasurement(1, 2, SParameterEnum.S12, SParameterFormatEnum.MLIN));
@@ -409,7 +412,7 @@ namespace DraroVia.Tests
             {
                 ":CALCulate1:PARameter:SELect 'Trc2'", ":CALCulate1:PARameter:MEASure 'Trc2','S12'", ":CALCulate1:FORMat MLINear",
                 ":CALCulate1:PARameter:SELect 'Trc2'", ":CALCulate1:FORMat REAL",
-                ":CONFigure:CHANnel:CATalog?", ":INITiate1:CONTinuous OFF", ":INITiate:IMMediate:SCOPe ALL",
+                ":CONFigure:CHANnel:CATalog?", ":INITiate1:CONTinuous OFF", ":INITiate2:CONTinuous OFF", ":INITiate:IMMediate:SCOPe ALL",
             }, visa.Log);
         }
 
@@ -429,8 +432,9 @@ namespace DraroVia.Tests
             Assert.Equal(new[] { 1e9, 2e9 }, read);
             Assert.Contains(":CALCulate1:PARameter:SELect 'Ch1Tr1'", visa.Log);
 
+            visa.Log.Clear();
             Assert.True(vna.WriteData(1, 1, VnaQueryDataType.CorrectedMemoryData, data));
-            Assert.Equal(data, visa.QueryDoubleBlock(":CALCulate1:DATA:SMEMory?"));
+            Assert.Equal(new[] { ":CALCulate1:PARameter:SELect 'Trc1'", ":CALCulate1:DATA SMEM" }, visa.Log);
         }
 
         [Fact]

@@ -19,7 +19,6 @@ namespace DraroVia.Tests
                     new object[] { "G1", 1.0 }, new object[] { null, 2.0 }, new object[] { null, null }, new object[] { "G2", 3.0 });
                 sheet.Cells["A2:A3"].Merge = true;
                 package.Workbook.Worksheets.Add("Other").Cells["C3"].Value = "x";
-                package.Workbook.Worksheets["Other"].Cells["D3"].Value = "y";
                 package.Save();
             }
 
@@ -29,7 +28,8 @@ namespace DraroVia.Tests
             Assert.Null(data[3, 1]);
             Assert.True(ExcelExtensions.LoadWorkbook(path, out var all));
             Assert.Equal(2, all.Length);
-            Assert.Equal("x", all[1][0, 0]);
+            // A sheet with one used cell gives a 1x1 array.
+            Assert.Equal(new object[,] { { "x" } }, all[1]);
             Assert.True(ExcelExtensions.LoadWorksheets(path, new[] { "other" }, out Dictionary<string, object[,]> byName));
             Assert.Equal("x", byName["other"][0, 0]);
             Assert.True(ExcelExtensions.LoadWorksheets(path, new[] { "Other" }, out object[][,] selected));

@@ -130,6 +130,7 @@ namespace DraroVia.Tests
             Assert.True(await simulated.StartDeviceAsync());
             Assert.True(simulated.IsConnected);
             Assert.True(simulated.Move("anything"));
+            Assert.True(simulated.TestDeviceConnection() && await simulated.TestDeviceConnectionAsync());
             await simulated.TermDeviceAsync();
             Assert.False(simulated.IsConnected);
         }

@@ -165,6 +165,17 @@ namespace DraroVia.Tests
             Assert.Empty(server.Clients);
             Assert.ThrowsAny<Exception>(() => new TcpClient { RemoteAddress = IPAddress.Loopback, RemotePort = 47313 }.Connect());
             second.Disconnect();
+
+            // A client that resets before its session is set up leaves the server accepting.
+            server = StartServer(47315, recorder);
+            using (var reset = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { LingerState = new System.Net.Sockets.LingerOption(true, 0) })
+                reset.Connect(IPAddress.Loopback, 47315);
+            var third = new TcpClient { RemoteAddress = IPAddress.Loopback, RemotePort = 47315 };
+            third.Connect();
+            third.Write(Ascii("still"));
+            Assert.Equal("still", recorder.Next(recorder.Frames));
+            third.Disconnect();
+            server.Shutdown();
         }
 
         [Fact]

@@ -68,6 +68,9 @@ namespace DraroVia.Tests
             Assert.Equal(0, data.GetY(1, 1)[0].Real, 6);
             Assert.Equal(0.5, data.GetY(1, 1)[0].Imaginary, 6);
             Assert.Equal(-1, data.GetY(1, 1)[1].Real, 6);
+            Assert.True(TraceCollection.LoadFromTouchStone(db, out var oneport));
+            Assert.Equal(SParameterEnum.S11, oneport.Traces.Single().Param);
+            Assert.Equal(0.5, oneport.Traces[0].Imag[0], 6);
 
             var ma = Workbooks.TempPath("b.S01P");
             File.WriteAllLines(ma, new[] { "#  kHz  Y  MA  R  75", "1 2 180" });
@@ -121,8 +124,13 @@ namespace DraroVia.Tests
             Assert.Equal(-10, collection.GetTraceData(SParameterEnum.S21, SParameterFormatEnum.MLOG, 1.5e9), 9);
             Assert.Equal(-1000, collection.GetTraceData(SParameterEnum.S11, SParameterFormatEnum.MLOG, 1.5e9));
 
+            // New data or none drops the cached views.
+            trace.SetSData(Axis, new Complex[] { 2, 2, 2 });
+            Assert.Equal(6.0206, trace.GetData(SParameterFormatEnum.MLOG, 1e9), 4);
+            Assert.Equal(new double[3], trace.Imag);
             trace.SetSData(Axis, new double[0]);
             Assert.True(trace.IsEmpty);
+            Assert.Empty(trace.DB);
         }
 
         [Fact]

@@ -101,7 +101,18 @@ namespace DraroVia.Comm.Tcp
                     break;
                 }
 
-                var session = new TcpSocketSaeaSession(socket, this._Configuration, this._Dispatcher, this);
+                TcpSocketSaeaSession session;
+                try
+                {
+                    session = new TcpSocketSaeaSession(socket, this._Configuration, this._Dispatcher, this);
+                }
+                catch (Exception)
+                {
+                    // A client that reset before its session was set up is dropped; others are
+                    // still accepted.
+                    socket.Close();
+                    continue;
+                }
                 this._Sessions[session.SessionKey] = session;
                 Task.Run(() => session.Run()).Forget();
             }
