@@ -385,7 +385,9 @@ namespace DraroVia
 			{
 				Logger.Error("[Excel] Loading file except=[" + ex.Message + "]");
 
-				return workbook;
+				// A file that can't be opened, such as an old binary .xls, or a sheet that fails
+				// part way gives null, as the other failures do.
+				return null;
 			}
 
 			Logger.Info("[Excel] Excel loading process done");

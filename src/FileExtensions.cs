@@ -21,8 +21,9 @@ namespace DraroVia
 
 		public static DateTime GetFileLastWriteTime(string path)
 		{
-			// DateTime.MinValue stands for "could not be read".
-			return GetFileInfo(path)?.LastWriteTime ?? DateTime.MinValue;
+			// DateTime.MinValue stands for "could not be read", a missing file included.
+			var info = GetFileInfo(path);
+			return info != null && info.Exists ? info.LastWriteTime : DateTime.MinValue;
 		}
 
 		public static string GetFileMD5(this string path)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using System.Text;
@@ -8,8 +9,8 @@ using System.Text.RegularExpressions;
 namespace DraroVia
 {
     /// <summary>
-    /// In-memory Touchstone network-parameter data. Y maps a "ij" key to one complex value per
-    /// frequency in X.
+    /// In-memory Touchstone network-parameter data. Y maps a "ij" key ("i_j" when a port is above
+    /// 9) to one complex value per frequency in X.
     /// </summary>
     public class TouchStone
     {
@@ -66,6 +67,15 @@ namespace DraroVia
         #endregion
 
         /// <summary>
+        /// The key of Y for a port pair, e.g. "21" for 2 and 1. With a port above 9 the two are
+        /// split by "_", so ports 1 and 11 never share a key with ports 11 and 1.
+        /// </summary>
+        private static String YKey(long i, long j)
+        {
+            return i < 10 && j < 10 ? String.Format("{0}{1}", i, j) : String.Format("{0}_{1}", i, j);
+        }
+
+        /// <summary>
         /// Nothing happens until both counts are non-zero; when it does run, it discards all
         /// existing data.
         /// </summary>
@@ -81,9 +91,7 @@ namespace DraroVia
             {
                 for(var j = 1; j <= ports; j++)
                 {
-                    // Keys are plain concatenation with no separator, so ports 1 and 11 give
-                    // "111", the same key as ports 11 and 1.
-                    Y.Add(String.Format("{0}{1}", i, j), new List<Complex>((Int32)points));
+                    Y.Add(YKey(i, j), new List<Complex>((Int32)points));
                 }
             }
         }
@@ -104,7 +112,7 @@ namespace DraroVia
         {
             // The key is built from the same format as Resize and the readers, so GetY and Y must
             // stay in step.
-            var key = String.Format("{0}{1}", input, output);
+            var key = YKey(input, output);
             if (Y.ContainsKey(key))
                 return Y[key];
             else
@@ -227,7 +235,7 @@ namespace DraroVia
                 return false;
 
             if (items.Length == 6)
-                data.ReferenceImpedance = Double.Parse(items[5]);
+                data.ReferenceImpedance = Double.Parse(items[5], CultureInfo.InvariantCulture);
 
             return true;
         }
@@ -334,7 +342,7 @@ namespace DraroVia
 
             var nums = items.Select(x =>
             {
-                return Double.Parse(x);
+                return Double.Parse(x, CultureInfo.InvariantCulture);
             }).ToArray();
 
             // Frequencies are stored in Hz by applying the option line's unit, so the "#" line
@@ -350,7 +358,7 @@ namespace DraroVia
                 {
                     for (var j = 1; j <= data.PortCount; j++)
                     {
-                        var key = String.Format("{0}{1}", j, i);
+                        var key = YKey(j, i);
                         if (!data.Y.ContainsKey(key))
                         {
                             data.Y.Add(key, new List<Complex>());
@@ -377,7 +385,7 @@ namespace DraroVia
                 {
                     for (var j = 1; j <= data.PortCount; j++)
                     {
-                        var key = String.Format("{0}{1}", i, j);
+                        var key = YKey(i, j);
                         if (!data.Y.ContainsKey(key))
                         {
                             data.Y.Add(key, new List<Complex>());
@@ -462,7 +470,7 @@ namespace DraroVia
                 var p = t.Param;
                 var input = p.GetInputPort();
                 var output = p.GetOutputPort();
-                var key = String.Format("{0}{1}", input, output);
+                var key = YKey(input, output);
 
                 if (!data.Y.ContainsKey(key))
                 {
@@ -480,10 +488,13 @@ namespace DraroVia
             var lines = new List<String>();
             try
             {
-                lines.AddRange(data.Comments.Select(x => "! " + x));
+                // A comment keeps its own leading space, and the column header written below is
+                // not written again as a comment, so a file read back and rewritten keeps its
+                // comments as they were.
+                lines.AddRange(data.Comments.Where(x => !x.StartsWith("Freq \t ")).Select(x => "!" + x));
                 // Always writes Hz with RI pairs, matching the stored form, which is complex
                 // values in Hz.
-                lines.Add(String.Format("#\t Hz \t {0} \t RI \t R \t {1}", data.Parameter, data.ReferenceImpedance));
+                lines.Add(String.Format(CultureInfo.InvariantCulture, "#\t Hz \t {0} \t RI \t R \t {1}", data.Parameter, data.ReferenceImpedance));
 
                 var header = "!Freq \t ";
                 // Two-port headers and rows use the same column-major order that the reader
@@ -514,26 +525,26 @@ namespace DraroVia
                 lines.Add(header);
                 for (UInt32 k = 0; k < data.Points; k++)
                 {
-                    var xStr = data.X[(Int32)k].ToString() + " \t ";
+                    var xStr = data.X[(Int32)k].ToString(CultureInfo.InvariantCulture) + " \t ";
                     if (data.PortCount == 2)
                     {
                         for (UInt32 i = 0; i < data.PortCount; i++)
                         {
                             for (UInt32 j = 0; j < data.PortCount; j++)
                             {
-                                var key = String.Format("{0}{1}", j + 1, i + 1);
+                                var key = YKey(j + 1, i + 1);
                                 // Missing two-port entries are written as zeros, so a partial
                                 // collection still gives full rows.
                                 if (data.Y.ContainsKey(key))
                                 {
                                     var s = data.Y[key][(Int32)k];
-                                    xStr += s.Real.ToString("0.00000000E+000") + " \t ";
-                                    xStr += s.Imaginary.ToString("0.00000000E+000") + " \t ";
+                                    xStr += s.Real.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
+                                    xStr += s.Imaginary.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
                                 }
                                 else
                                 {
-                                    xStr += 0.ToString("0.00000000E+000") + " \t ";
-                                    xStr += 0.ToString("0.00000000E+000") + " \t ";
+                                    xStr += 0.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
+                                    xStr += 0.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
                                 }
                             }
                         }
@@ -544,12 +555,12 @@ namespace DraroVia
                         {
                             for (UInt32 j = 0; j < data.PortCount; j++)
                             {
-                                var key = String.Format("{0}{1}", i + 1, j + 1);
+                                var key = YKey(i + 1, j + 1);
                                 // Other port counts need every key, or the write throws and
                                 // returns false.
                                 var s = data.Y[key][(Int32)k];
-                                xStr += s.Real.ToString("0.00000000E+000") + " \t ";
-                                xStr += s.Imaginary.ToString("0.00000000E+000") + " \t ";
+                                xStr += s.Real.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
+                                xStr += s.Imaginary.ToString("0.00000000E+000", CultureInfo.InvariantCulture) + " \t ";
                             }
                         }
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using static System.Net.Mime.MediaTypeNames;
 
@@ -34,17 +35,17 @@ namespace DraroVia.Device
                 if (freq.Contains("ghz"))
                 {
                     freq = freq.Replace("ghz", "");
-                    MinFreq = double.Parse(freq) * 1000 * 1000 * 1000;
+                    MinFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000 * 1000 * 1000;
                 }
                 else if (freq.Contains("mhz"))
                 {
                     freq = freq.Replace("mhz", "");
-                    MinFreq = double.Parse(freq) * 1000 * 1000;
+                    MinFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000 * 1000;
                 }
                 else if (freq.Contains("khz"))
                 {
                     freq = freq.Replace("khz", "");
-                    MinFreq = double.Parse(freq) * 1000;
+                    MinFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000;
                 }
 
                 freq = VisaComm.QueryString(":SERVice:SWEep:FREQuency:MAXimum?").ToLower();
@@ -53,17 +54,17 @@ namespace DraroVia.Device
                 if (freq.Contains("ghz"))
                 {
                     freq = freq.Replace("ghz", "");
-                    MaxFreq = double.Parse(freq) * 1000 * 1000 * 1000;
+                    MaxFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000 * 1000 * 1000;
                 }
                 else if (freq.Contains("mhz"))
                 {
                     freq = freq.Replace("mhz", "");
-                    MaxFreq = double.Parse(freq) * 1000 * 1000;
+                    MaxFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000 * 1000;
                 }
                 else if (freq.Contains("khz"))
                 {
                     freq = freq.Replace("khz", "");
-                    MaxFreq = double.Parse(freq) * 1000;
+                    MaxFreq = double.Parse(freq, CultureInfo.InvariantCulture) * 1000;
                 }
                 return true;
             }
@@ -106,11 +107,11 @@ namespace DraroVia.Device
 
             // Header flags are parsed through double and back to string so that values such as
             // "1.000000E+00" compare as "1".
-            string rangeMode = double.Parse(segStrArray[iIndex++]).ToString();
-            string drawPointMode = double.Parse(segStrArray[iIndex++]).ToString();
-            string bEnableIFBW = double.Parse(segStrArray[iIndex++]).ToString();
-            string bEnablePower = double.Parse(segStrArray[iIndex++]).ToString();
-            string bEnableDulation = double.Parse(segStrArray[iIndex++]).ToString();
+            string rangeMode = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
+            string drawPointMode = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
+            string bEnableIFBW = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
+            string bEnablePower = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
+            string bEnableDulation = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
             // When the range mode field is 6, the header carries one extra field before the source
             // power flag, and each segment row carries one extra field as well.
             if (rangeMode.Trim() == "6")
@@ -118,9 +119,9 @@ namespace DraroVia.Device
                 iIndex++;
             }
 
-            string bEnableSourcePower = double.Parse(segStrArray[iIndex++]).ToString();
+            string bEnableSourcePower = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString();
 
-            int segCount = int.Parse(double.Parse(segStrArray[iIndex++]).ToString());       //segCount
+            int segCount = int.Parse(double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString());       //segCount
             for (int i = 0; i < segCount; i++)
             {
                 VnaSegment segment = new VnaSegment();
@@ -135,25 +136,25 @@ namespace DraroVia.Device
                 // gives start 1.5e9 and stop 2.5e9.
                 if (drawPointMode.Trim() == "1")
                 {
-                    segment.Start = double.Parse(v1) - double.Parse(v2) / 2;
-                    segment.Stop = double.Parse(v1) + double.Parse(v2) / 2;
+                    segment.Start = double.Parse(v1, CultureInfo.InvariantCulture) - double.Parse(v2, CultureInfo.InvariantCulture) / 2;
+                    segment.Stop = double.Parse(v1, CultureInfo.InvariantCulture) + double.Parse(v2, CultureInfo.InvariantCulture) / 2;
                 }
                 else
                 {
-                    segment.Start = double.Parse(v1);
-                    segment.Stop = double.Parse(v2);
+                    segment.Start = double.Parse(v1, CultureInfo.InvariantCulture);
+                    segment.Stop = double.Parse(v2, CultureInfo.InvariantCulture);
                 }
 
-                segment.Points = long.Parse(double.Parse(segStrArray[iIndex++]).ToString());
+                segment.Points = long.Parse(double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture).ToString());
 
                 if (bEnableIFBW.Trim() != "0")
                 {
-                    segment.IFBW = double.Parse(segStrArray[iIndex++]);
+                    segment.IFBW = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture);
                 }
 
                 if (bEnablePower.Trim() != "0")
                 {
-                    segment.Power = double.Parse(segStrArray[iIndex++]);
+                    segment.Power = double.Parse(segStrArray[iIndex++], CultureInfo.InvariantCulture);
                 }
                 if (bEnableDulation.Trim() != "0")
                 {
@@ -254,8 +255,8 @@ namespace DraroVia.Device
                         long pts = VisaComm.QueryLong($":SENSe{chID}:SWEep:POINts?");
                         // The X axis is computed as a linear grid rather than read back, for
                         // example start 1e6, stop 3e6 and 3 points give 1e6, 2e6, 3e6. With one
-                        // point the divisor is zero and the step is not finite.
-                        double df = (stop - start) / (pts - 1);
+                        // point the step is zero, so the only value is the start.
+                        double df = pts > 1 ? (stop - start) / (pts - 1) : 0;
 
                         data = new double[pts];
                         for (long i = 0; i < pts; i++)

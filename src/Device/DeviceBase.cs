@@ -223,7 +223,8 @@ namespace DraroVia.Device
             if (_CancelToken != null && !_CancelToken.IsCancellationRequested)
             {
                 _CancelToken.Cancel();
-                _BackgroundDispatcher.InvokeShutdown();
+                // The dispatcher is still null when the thread has not yet reached it.
+                _BackgroundDispatcher?.InvokeShutdown();
                 DateTime start = DateTime.Now;
                 bool isEnded = _BackgroundTask.IsCanceled || _BackgroundTask.IsCompleted || _BackgroundTask.IsFaulted;
                 while (!isEnded)

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using System.Threading.Tasks;
+using static System.FormattableString;
 
 namespace DraroVia.Device
 {
@@ -365,6 +367,8 @@ namespace DraroVia.Device
             try
             {
                 channel = _SyncChannel(chID);
+                // The segment query switched the format to ASCII.
+                _SetupFormat();
                 return true;
             }
             catch (Exception e)
@@ -488,13 +492,15 @@ namespace DraroVia.Device
                 return true;
             try
             {
-                // Kit slots 1 through 30 are selected one by one and their labels read. This
-                // leaves the last slot selected, and the chID passed in is not used.
+                // Kit slots 1 through 30 are selected one by one and their labels read, then the
+                // kit selected before is selected again. The chID passed in is not used.
+                int selected = VisaComm.QueryInt(":SENSe:CORRection:COLLect:CKIT:SELect?");
                 for (int i = 1; i <= 30; i++)
                 {
                     string kit = VisaComm.QueryString($":SENSe:CORRection:COLLect:CKIT:SELect {i};:SENSe:CORRection:COLLect:CKIT:LABel?");
                     calkits.Add(kit);
                 }
+                VisaComm.SendCommand($":SENSe:CORRection:COLLect:CKIT:SELect {selected}");
                 return true;
             }
             catch (Exception ex)
@@ -823,9 +829,8 @@ namespace DraroVia.Device
             {
                 freq = this.MaxFreq;
             }
-            // This uses the current culture, so a comma decimal separator would reach the command
-            // unchanged.
-            return freq.ToString();
+            // The invariant culture keeps a point as the decimal separator under any locale.
+            return freq.ToString(CultureInfo.InvariantCulture);
         }
 
         protected override bool _UpdateParameters()
@@ -866,9 +871,9 @@ namespace DraroVia.Device
             commands.Add($":CALCulate{chID}:TRACe{measID}:FORMat {ParseSParaFormat(trace.Format)}");
             commands.Add($":DISPlay:WINDow{chID}:TRACe{measID}:STATe {trace.Visible}");
             var scale = trace.Scale;
-            commands.Add($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:PDIVision {scale.PDiv}");
-            commands.Add($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RLEVel {scale.RLev}");
-            commands.Add($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RPOSition {scale.RPos}");
+            commands.Add(Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:PDIVision {scale.PDiv}"));
+            commands.Add(Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RLEVel {scale.RLev}"));
+            commands.Add(Invariant($":DISPlay:WINDow{chID}:TRACe{measID}:Y:SCALe:RPOSition {scale.RPos}"));
             // The division count is fixed at 10 per window for every trace.
             commands.Add($":DISPlay:WINDow{chID}:Y:SCALe:DIVisions 10");
             VisaComm.SendCommand(commands);
@@ -885,10 +890,10 @@ namespace DraroVia.Device
                 foreach (var trc in trace.Limits)
                 {
                     limit.Append($"{(int)trc.Mode},");
-                    limit.Append($"{trc.XStart},");
-                    limit.Append($"{trc.XStop},");
-                    limit.Append($"{trc.YStart},");
-                    limit.Append($"{trc.YStop},");
+                    limit.Append(Invariant($"{trc.XStart},"));
+                    limit.Append(Invariant($"{trc.XStop},"));
+                    limit.Append(Invariant($"{trc.YStart},"));
+                    limit.Append(Invariant($"{trc.YStop},"));
                 }
                 // This removes the trailing comma left by the last limit segment.
                 limit.Remove(limit.Length - 1, 1);
@@ -918,8 +923,8 @@ namespace DraroVia.Device
             commands.Add($":SENSe{chID}:FREQuency:STARt {ParseFreq(channel.Start)}");
             commands.Add($":SENSe{chID}:FREQuency:STOP {ParseFreq(channel.Stop)}");
             commands.Add($":SENSe{chID}:SWEep:POINts {channel.Points}");
-            commands.Add($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}");
-            commands.Add($":SOURce{chID}:POWer {channel.Power}");
+            commands.Add(Invariant($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}"));
+            commands.Add(Invariant($":SOURce{chID}:POWer {channel.Power}"));
             commands.Add($":SENSe{chID}:SWEep:TYPE {ParseSweepType(channel.SweepType)}");
             commands.Add($":SENSe{chID}:AVERage:STATe {channel.AverageEnable}");
             commands.Add($":SENSe{chID}:AVERage:COUNt {channel.AverageCount}");
@@ -929,7 +934,7 @@ namespace DraroVia.Device
             }
             else
             {
-                commands.Add($":DISPlay:WINDow{chID}:TITLe:DATA '{channel.Description}'");
+                commands.Add($":DISPlay:WINDow{chID}:TITLe:DATA '{channel.Description.Replace("'", "''")}'");
                 commands.Add($":DISPlay:WINDow{chID}:TITLe:STATe ON");
             }
             commands.Add($":INITiate{chID}:CONTinuous ON");
@@ -956,12 +961,13 @@ namespace DraroVia.Device
                     this.ParseFreq(seg.Start) + "," +
                     this.ParseFreq(seg.Stop) + ",");
                 sSEG.Append($"{seg.Points},");
-                sSEG.Append($"{seg.IFBW},");
-                sSEG.Append($"{seg.Power},");
+                sSEG.Append(Invariant($"{seg.IFBW},"));
+                sSEG.Append(Invariant($"{seg.Power},"));
             }
             // TrimEnd drops the trailing comma after the last segment. With zero segments it drops
-            // the comma after the count instead.
-            VisaComm.SendCommand(sSEG.ToString().TrimEnd(','));
+            // the comma after the count instead. The format is switched back to REAL in the same
+            // string, as for limit data.
+            VisaComm.SendCommand(sSEG.ToString().TrimEnd(',') + ";:FORMat:DATA REAL");
             // The trace count is set before the traces are written so that every MeasID up to
             // Traces.Count exists.
             VisaComm.SendCommand($":CALCulate{chID}:PARameter:COUNt {channel.Traces.Count}");
@@ -1009,15 +1015,15 @@ namespace DraroVia.Device
                 string[] infos = VisaComm.QueryString($":CALCulate{chID}:TRACe{measID}:LIMit:DATA?").Split(',');
                 // The first field is the segment count. Each limit segment then takes five fields:
                 // mode, x start, x stop, y start and y stop.
-                int num = (int)double.Parse(infos[0]);
+                int num = (int)double.Parse(infos[0], CultureInfo.InvariantCulture);
                 for (int i = 0; i < num; i++)
                 {
                     var limit = new VnaLimit();
-                    limit.Mode = (VnaLimitMode)(int)double.Parse(infos[i * 5 + 1]);
-                    limit.XStart = double.Parse(infos[i * 5 + 2]);
-                    limit.XStop = double.Parse(infos[i * 5 + 3]);
-                    limit.YStart = double.Parse(infos[i * 5 + 4]);
-                    limit.YStop = double.Parse(infos[i * 5 + 5]);
+                    limit.Mode = (VnaLimitMode)(int)double.Parse(infos[i * 5 + 1], CultureInfo.InvariantCulture);
+                    limit.XStart = double.Parse(infos[i * 5 + 2], CultureInfo.InvariantCulture);
+                    limit.XStop = double.Parse(infos[i * 5 + 3], CultureInfo.InvariantCulture);
+                    limit.YStart = double.Parse(infos[i * 5 + 4], CultureInfo.InvariantCulture);
+                    limit.YStop = double.Parse(infos[i * 5 + 5], CultureInfo.InvariantCulture);
                     trace.Limits.Add(limit);
                 }
             }
@@ -1052,11 +1058,11 @@ namespace DraroVia.Device
             // adds an extra field per header and per segment), the second selects start/stop
             // versus center/span, and the next three say whether each segment carries IFBW, power
             // and delay columns. Every flag shifts infIdx, so the reads must stay in this order.
-            string rawSeg = double.Parse(infos[infIdx++]).ToString();
-            string rawSweepType = double.Parse(infos[infIdx++]).ToString();
-            string rawIFBW = double.Parse(infos[infIdx++]).ToString();
-            string rawPower = double.Parse(infos[infIdx++]).ToString();
-            string rawDelay = double.Parse(infos[infIdx++]).ToString();
+            string rawSeg = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
+            string rawSweepType = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
+            string rawIFBW = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
+            string rawPower = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
+            string rawDelay = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
 
             // With a first field of 6 the header carries one more field before the CW frequency
             // flag, which is skipped here.
@@ -1064,11 +1070,11 @@ namespace DraroVia.Device
             {
                 infIdx++;
             }
-            string rawCWFreq = double.Parse(infos[infIdx++]).ToString();
+            string rawCWFreq = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString();
 
             // Segment count is parsed through double because the reply may come back in floating
             // form, for example "3.000000000E+00".
-            int num = int.Parse(double.Parse(infos[infIdx++]).ToString());
+            int num = int.Parse(double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString());
             for (int i = 0; i < num; i++)
             {
                 var seg = new VnaSegment();
@@ -1078,25 +1084,25 @@ namespace DraroVia.Device
                 // start and stop; center 1e9 with span 2e8 gives 0.9e9 to 1.1e9.
                 if (rawSweepType.Trim() == "1")
                 {
-                    seg.Start = double.Parse(rawStart) - (double.Parse(rawStop) / 2);
-                    seg.Stop = double.Parse(rawStart) + (double.Parse(rawStop) / 2);
+                    seg.Start = double.Parse(rawStart, CultureInfo.InvariantCulture) - (double.Parse(rawStop, CultureInfo.InvariantCulture) / 2);
+                    seg.Stop = double.Parse(rawStart, CultureInfo.InvariantCulture) + (double.Parse(rawStop, CultureInfo.InvariantCulture) / 2);
                 }
                 else
                 {
-                    seg.Start = double.Parse(rawStart);
-                    seg.Stop = double.Parse(rawStop);
+                    seg.Start = double.Parse(rawStart, CultureInfo.InvariantCulture);
+                    seg.Stop = double.Parse(rawStop, CultureInfo.InvariantCulture);
                 }
-                seg.Points = long.Parse(double.Parse(infos[infIdx++]).ToString());
+                seg.Points = long.Parse(double.Parse(infos[infIdx++], CultureInfo.InvariantCulture).ToString());
                 // IFBW, power, delay, the extra layout-6 field and the CW field are present per
                 // segment only when their header flag is set. Skipping one of them misaligns every
                 // later segment.
                 if (rawIFBW.Trim() != "0")
                 {
-                    seg.IFBW = double.Parse(infos[infIdx++]);
+                    seg.IFBW = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture);
                 }
                 if (rawPower.Trim() != "0")
                 {
-                    seg.Power = double.Parse(infos[infIdx++]);
+                    seg.Power = double.Parse(infos[infIdx++], CultureInfo.InvariantCulture);
                 }
                 if (rawDelay.Trim() != "0")
                 {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using static System.FormattableString;
 
 namespace DraroVia.Device
 {
@@ -412,6 +414,7 @@ namespace DraroVia.Device
 
                 if (GetChannelCount(out int nHardwareCount) == false)
                 {
+                    VisaComm.SendCommand(":DISPlay:ENABle ON");
                     return false;
                 }
 
@@ -707,9 +710,8 @@ namespace DraroVia.Device
             }
             else
             {
-                // This uses the current culture, so a culture with a comma decimal separator would
-                // send a comma.
-                return freq.ToString();
+                // The invariant culture keeps a point as the decimal separator under any locale.
+                return freq.ToString(CultureInfo.InvariantCulture);
             }
         }
 
@@ -774,9 +776,9 @@ namespace DraroVia.Device
                 VnaScale scale = trace.Scale;
 
                 tmp.Add($":DISPlay:MEASure{trID}:FEED {chID}");
-                tmp.Add($":DISPlay:MEASure{trID}:Y:SCALe:PDIVision {scale.PDiv}");
-                tmp.Add($":DISPlay:MEASure{trID}:Y:SCALe:RLEVel {scale.RLev}");
-                tmp.Add($":DISPlay:MEASure{trID}:Y:SCALe:RPOSition {scale.RPos}");
+                tmp.Add(Invariant($":DISPlay:MEASure{trID}:Y:SCALe:PDIVision {scale.PDiv}"));
+                tmp.Add(Invariant($":DISPlay:MEASure{trID}:Y:SCALe:RLEVel {scale.RLev}"));
+                tmp.Add(Invariant($":DISPlay:MEASure{trID}:Y:SCALe:RPOSition {scale.RPos}"));
 
                 // The division count is fixed at 10, so the per-division scale and the reference
                 // position map the same way on every trace.
@@ -799,10 +801,10 @@ namespace DraroVia.Device
                 foreach (VnaLimit limit in trace.Limits)
                 {
                     sb.Append($"{(int)limit.Mode},");
-                    sb.Append($"{limit.XStart},");
-                    sb.Append($"{limit.XStop},");
-                    sb.Append($"{limit.YStart},");
-                    sb.Append($"{limit.YStop},");
+                    sb.Append(Invariant($"{limit.XStart},"));
+                    sb.Append(Invariant($"{limit.XStop},"));
+                    sb.Append(Invariant($"{limit.YStart},"));
+                    sb.Append(Invariant($"{limit.YStop},"));
                 }
 
                 // The comma is trimmed from both ends. Only the trailing comma is actually
@@ -818,7 +820,7 @@ namespace DraroVia.Device
             {
                 VisaComm.SendCommand(new string[] {
                     $":CALCulate{chID}:MEASure{trID}:MARKer{(i + 1).ToString()}:STATe ON",
-                    $":CALCulate{chID}:MEASure{trID}:MARKer{(i + 1).ToString()}:X {trace.Markers[i].Freq}"
+                    Invariant($":CALCulate{chID}:MEASure{trID}:MARKer{(i + 1).ToString()}:X {trace.Markers[i].Freq}")
                 });
             }
         }
@@ -834,8 +836,8 @@ namespace DraroVia.Device
             tmp.Add($":SENSe{chID}:FREQuency:STARt {ParseFreq(channel.Start)}");
             tmp.Add($":SENSe{chID}:FREQuency:STOP {ParseFreq(channel.Stop)}");
             tmp.Add($":SENSe{chID}:SWEep:POINts {channel.Points}");
-            tmp.Add($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}");
-            tmp.Add($":SOURce{chID}:POWer {channel.Power}");
+            tmp.Add(Invariant($":SENSe{chID}:BANDwidth:RESolution {channel.IFBW}"));
+            tmp.Add(Invariant($":SOURce{chID}:POWer {channel.Power}"));
 
             tmp.Add($":SENSe{chID}:SWEep:TYPE {ParseSweepType(channel.SweepType)}");
 
@@ -884,8 +886,8 @@ namespace DraroVia.Device
 
                     // The point count is sent as given for each segment.
                     sb.Append($"{segment.Points},"); // Note: There are 801-point and 201-point in the segment sweep mode.
-                    sb.Append($"{segment.IFBW},");
-                    sb.Append($"{segment.Power},");
+                    sb.Append(Invariant($"{segment.IFBW},"));
+                    sb.Append(Invariant($"{segment.Power},"));
                 }
 
                 // Query, Write or Read - New method
@@ -964,18 +966,18 @@ namespace DraroVia.Device
                 int ptr = 0;
                 // The count is parsed as a double first, because the ASCII reply may be in
                 // floating form such as "+3.0E+00".
-                int nSegCnt = (int)double.Parse(tmp[ptr++]);
+                int nSegCnt = (int)double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
 
                 for (int j = 0; j < nSegCnt; j++)
                 {
                     VnaSegment segment = new VnaSegment();
 
-                    segment.Points = (long)double.Parse(tmp[ptr++]);
-                    segment.Start = double.Parse(tmp[ptr++]);
-                    segment.Stop = double.Parse(tmp[ptr++]);
-                    segment.IFBW = double.Parse(tmp[ptr++]);
+                    segment.Points = (long)double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
+                    segment.Start = double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
+                    segment.Stop = double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
+                    segment.IFBW = double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
                     ptr++; // Is not used
-                    segment.Power = double.Parse(tmp[ptr++]);
+                    segment.Power = double.Parse(tmp[ptr++], CultureInfo.InvariantCulture);
 
                     channel.Segments.Add(segment);
                 }
@@ -1000,7 +1002,8 @@ namespace DraroVia.Device
             VnaState state = new VnaState();
 
             // Channels are synced as 1..count, assuming contiguous numbering.
-            GetChannelCount(out int nCount);
+            if (GetChannelCount(out int nCount) == false)
+                throw new Exception("Failed to read the channel catalog");
 
             for (int i = 0; i < nCount; i++)
             {

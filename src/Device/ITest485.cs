@@ -42,9 +42,9 @@ namespace DraroVia.Device
                             double stop = VisaComm.QueryDouble($":SENSe{chID}:FREQuency:STOP?");
                             long cnt = VisaComm.QueryLong($":SENSe{chID}:SWEep:POINts?");
                             // The x axis is rebuilt as evenly spaced points, for example 1e9 to
-                            // 2e9 over 11 points gives a step of 1e8. With one point the step
-                            // becomes NaN or infinite.
-                            double step = (stop - start) / (cnt - 1);
+                            // 2e9 over 11 points gives a step of 1e8. With one point the step is
+                            // zero, so the only value is the start.
+                            double step = cnt > 1 ? (stop - start) / (cnt - 1) : 0;
 
                             data = new double[cnt];
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -400,7 +401,8 @@ namespace DraroVia.Device
                 this.VisaComm.SendCommand("CALCulate:PARameter:DELete:ALL");
                 foreach (VnaChannel ch in state.Channels)
                 {
-                    SetChannel(ch);
+                    if (SetChannel(ch) == false)
+                        return false;
                 }
                 this.VisaComm.SendCommand(":SYSTem:DISPlay:UPDate ON");
                 return true;
@@ -587,8 +589,8 @@ namespace DraroVia.Device
 
         /// <summary>
         /// double.MinValue and double.MaxValue act as markers for the instrument's MIN and MAX
-        /// keywords. Other values use the current culture's ToString, which puts a comma in the
-        /// number under some locales.
+        /// keywords. Other values use the invariant culture, so the decimal separator is a point
+        /// under any locale.
         /// </summary>
         protected string ParseFreq(double freq)
         {
@@ -596,7 +598,7 @@ namespace DraroVia.Device
                 return "MIN";
             if (freq == double.MaxValue)
                 return "MAX";
-            return freq.ToString();
+            return freq.ToString(CultureInfo.InvariantCulture);
         }
 
         #endregion
@@ -636,8 +638,8 @@ namespace DraroVia.Device
             cmds.Add(string.Format(":DISPlay:WINDow{0}:STAT ON", cid));
             cmds.Add(string.Format(":SENSe{0}:FREQuency:STARt {1}", cid, ParseFreq(channel.Start)));
             cmds.Add(string.Format(":SENSe{0}:FREQuency:STOP {1}", cid, ParseFreq(channel.Stop)));
-            cmds.Add(string.Format(":SENSe{0}:BANDwidth:RESolution {1}", cid, channel.IFBW));
-            cmds.Add(string.Format(":SOURce{0}:POWer {1}", cid, channel.Power));
+            cmds.Add(string.Format(CultureInfo.InvariantCulture, ":SENSe{0}:BANDwidth:RESolution {1}", cid, channel.IFBW));
+            cmds.Add(string.Format(CultureInfo.InvariantCulture, ":SOURce{0}:POWer {1}", cid, channel.Power));
             cmds.Add(string.Format(":SENSe{0}:SWEep:POINts {1}", cid, channel.Points));
             // For a segment sweep the type command is deferred until after the segments are
             // inserted; see below.
@@ -659,7 +661,7 @@ namespace DraroVia.Device
             }
             else
             {
-                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:DATA '{1}'", cid, channel.Description));
+                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:DATA '{1}'", cid, channel.Description.Replace("'", "''")));
                 cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:STATe ON", cid));
             }
             cmds.Add(string.Format(":INITiate{0}:CONTinuous ON", cid));
@@ -676,7 +678,7 @@ namespace DraroVia.Device
                     VnaSegment seg = channel.Segments[i];
                     // The two zero fields are sent as constants. Segment k is inserted at index k,
                     // in list order starting from 1.
-                    cmds.Add(string.Format(":SENSe{0}:SEGMent{1}:INSert {2},{3},{4},{5},0,0,{6}",
+                    cmds.Add(string.Format(CultureInfo.InvariantCulture, ":SENSe{0}:SEGMent{1}:INSert {2},{3},{4},{5},0,0,{6}",
                         cid, i + 1, ParseFreq(seg.Start), ParseFreq(seg.Stop), seg.Points, seg.Power, seg.IFBW));
                 }
                 this.VisaComm.SendCommand(cmds);
@@ -707,11 +709,11 @@ namespace DraroVia.Device
             cmds.Add(String.Format(":DISPlay:WINDow{0}:STATe ON", trace.WindowID));
             cmds.Add(string.Format(":DISPlay:WINDow{0}:TRACe:EFEed '{1}'", trace.WindowID, trace.Name));
             var scale = trace.Scale;
-            cmds.Add(string.Format(":DISPlay:WINDow{0}:TRACe:Y:SCALe:PDIVision {1},'{2}'", trace.WindowID, scale.PDiv, trace.Name));
-            cmds.Add(string.Format(":DISPlay:WINDow{0}:TRACe:Y:SCALe:RLEVel {1},'{2}'", trace.WindowID, scale.RLev, trace.Name));
+            cmds.Add(string.Format(CultureInfo.InvariantCulture, ":DISPlay:WINDow{0}:TRACe:Y:SCALe:PDIVision {1},'{2}'", trace.WindowID, scale.PDiv, trace.Name));
+            cmds.Add(string.Format(CultureInfo.InvariantCulture, ":DISPlay:WINDow{0}:TRACe:Y:SCALe:RLEVel {1},'{2}'", trace.WindowID, scale.RLev, trace.Name));
             // RPos is scaled by 10 on the way out; _SyncTrace divides by 10 on the way back, so
             // both sides must change together. For example RPos 5 is sent as 50.
-            cmds.Add(string.Format(":DISPlay:WINDow{0}:TRACe:Y:SCALe:RPOSition {1},'{2}'", trace.WindowID, scale.RPos * 10, trace.Name));
+            cmds.Add(string.Format(CultureInfo.InvariantCulture, ":DISPlay:WINDow{0}:TRACe:Y:SCALe:RPOSition {1},'{2}'", trace.WindowID, scale.RPos * 10, trace.Name));
             cmds.Add(String.Format(":DISPlay:WINDow{0}:TRACe:SHOW '{1}',{2}", trace.WindowID, trace.Name, trace.Visible.ToString()));
             this.VisaComm.SendCommand(cmds);
             cmds.Clear();
@@ -727,10 +729,10 @@ namespace DraroVia.Device
                 foreach (var item in trace.Limits)
                 {
                     sb.Append(string.Format("{0},", (int)item.Mode));
-                    sb.Append(string.Format("{0},", item.XStart));
-                    sb.Append(string.Format("{0},", item.XStop));
-                    sb.Append(string.Format("{0},", item.YStart));
-                    sb.Append(string.Format("{0},", item.YStop));
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},", item.XStart));
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},", item.XStop));
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},", item.YStart));
+                    sb.Append(string.Format(CultureInfo.InvariantCulture, "{0},", item.YStop));
                 }
                 // Trim removes the trailing comma left by the loop. Each limit contributes
                 // mode,xstart,xstop,ystart,ystop, so two limits produce ten values.
@@ -746,7 +748,7 @@ namespace DraroVia.Device
             {
                 this.VisaComm.SendCommand(new string[]{
                     string.Format(":CALCulate{0}:MARKer{1}:STATe ON", trace.ChannelID, (i+1).ToString()),
-                    String.Format(":CALCulate{0}:MARKer{1}:X {2}", trace.ChannelID, (i + 1).ToString(), trace.Markers[i].Freq)
+                    String.Format(CultureInfo.InvariantCulture, ":CALCulate{0}:MARKer{1}:X {2}", trace.ChannelID, (i + 1).ToString(), trace.Markers[i].Freq)
                 });
             }
         }
@@ -889,11 +891,11 @@ namespace DraroVia.Device
                     VnaLimit limit = new VnaLimit();
                     // Mode is parsed as a double and then truncated, so a reply such as "1.0" or
                     // "1E0" still maps to enum value 1.
-                    limit.Mode = (VnaLimitMode)(int)double.Parse(limitItems[i]);
-                    limit.XStart = double.Parse(limitItems[i + 1]);
-                    limit.XStop = double.Parse(limitItems[i + 2]);
-                    limit.YStart = double.Parse(limitItems[i + 3]);
-                    limit.YStop = double.Parse(limitItems[i + 4]);
+                    limit.Mode = (VnaLimitMode)(int)double.Parse(limitItems[i], CultureInfo.InvariantCulture);
+                    limit.XStart = double.Parse(limitItems[i + 1], CultureInfo.InvariantCulture);
+                    limit.XStop = double.Parse(limitItems[i + 2], CultureInfo.InvariantCulture);
+                    limit.YStart = double.Parse(limitItems[i + 3], CultureInfo.InvariantCulture);
+                    limit.YStop = double.Parse(limitItems[i + 4], CultureInfo.InvariantCulture);
                     trace.Limits.Add(limit);
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DraroVia.Device;
@@ -168,6 +169,10 @@ namespace DraroVia.Tests
             Assert.True(vna.SetTraceFormat(1, 2, SParameterFormatEnum.GDEL));
             Assert.True(vna.SyncChannel(1, out var ch1));
             Assert.Equal(SParameterFormatEnum.GDEL, ch1.Traces[1].Format);
+            // Segments go as ASCII; block reads need REAL again after a channel is read or set.
+            Assert.Equal("REAL", visa.QueryString(":FORMat:DATA?"));
+            Assert.True(vna.SetChannel(new VnaChannel { ChannelID = 3 }));
+            Assert.Equal("REAL", visa.QueryString(":FORMat:DATA?"));
 
             visa.Log.Clear();
             Assert.True(vna.SetCorrection(1, DIO.ON));
@@ -179,6 +184,25 @@ namespace DraroVia.Tests
                 ":SENSe1:CORRection:STATe ON", ":TRIGger:SEQuence:SOURce BUS", ":TRIGger:SEQuence:SCOPe ALL",
                 ":DISPlay:ENABLE ON", ":SYSTem:KLOCk:KBD ON", ":SYSTem:KLOCk:MOUSe ON", ":TRIGger:SEQuence:SOURce BUS",
             }, visa.Log);
+
+            // Numbers keep a decimal point under a locale that writes a decimal comma.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var segmented = new VnaChannel { ChannelID = 1, Start = 1000.5, Power = -2.5 };
+                segmented.Segments.Add(new VnaSegment { Start = 1000.5, Stop = 2e6, Points = 11, IFBW = 1000, Power = -2.5 });
+                Assert.True(vna.SetChannel(segmented));
+                Assert.Contains(":SENSe1:FREQuency:STARt 1000.5", visa.Log);
+                Assert.Contains(":SOURce1:POWer -2.5", visa.Log);
+                Assert.True(vna.SyncChannel(1, out var read));
+                Assert.Equal(1000.5, read.Segments.Single().Start);
+                Assert.Equal(-2.5, read.Segments.Single().Power);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -323,6 +347,10 @@ namespace DraroVia.Tests
 
             Assert.True(vna.GetChannelIDs(out var ids));
             Assert.Equal(new[] { "1" }, ids);
+            // A channel catalog that can't be read fails the sync.
+            visa.Disconnect();
+            Assert.False(vna.SyncState(out _));
+            visa.Connect();
 
             visa.Log.Clear();
             Assert.True(vna.SetTraceMeasurement(1, 2, SParameterEnum.S22, SParameterFormatEnum.SWR));

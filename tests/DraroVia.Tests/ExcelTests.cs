@@ -42,6 +42,10 @@ namespace DraroVia.Tests
             Assert.Equal(4, table.Rows.Count);
             Assert.Equal("G1", table.Rows[2][0]);
             Assert.Null(ExcelExtensions.LoadExcelWorkbook(Path.ChangeExtension(path, ".csv")));
+            // An old binary workbook can't be opened.
+            var xls = Workbooks.TempPath("old.xls");
+            File.WriteAllText(xls, "not a package");
+            Assert.Null(ExcelExtensions.LoadExcelWorkbook(xls));
 
             Assert.True(ExcelExtensions.LoadExcelTables(path, out var tables));
             var values = tables.Tables["Values"];

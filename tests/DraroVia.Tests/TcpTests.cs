@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -59,6 +60,11 @@ namespace DraroVia.Tests
 
         static byte[] Ascii(string text) => Encoding.ASCII.GetBytes(text);
 
+        /// <summary>
+        /// The count of this process's open descriptors, sockets among them (Linux).
+        /// </summary>
+        static int OpenDescriptors() => Directory.GetFiles("/proc/self/fd").Length;
+
         [Fact]
         public async Task BlockingClientWritesReadsWithTimeoutClearsAndDisconnects()
         {
@@ -85,10 +91,25 @@ namespace DraroVia.Tests
                 client.ClearBuffer();
                 Assert.False(client.IsDataAvailable);
 
+                // With nothing sent, the asynchronous read fails at its timeout, as Read does.
+                var pending = client.ReadAsync(buffer, TimeSpan.FromMilliseconds(100));
+                Assert.Same(pending, await Task.WhenAny(pending, Task.Delay(5000)));
+                await Assert.ThrowsAnyAsync<Exception>(() => pending);
+
                 client.Disconnect();
                 Assert.False(client.IsConnected);
                 Assert.Equal("closed", recorder.Next(recorder.Events));
                 Assert.Throws<TcpSocketException>(() => client.Write(new byte[1]));
+
+                // A refused connect, blocking or not, closes the socket it made.
+                var before = OpenDescriptors();
+                client.RemotePort = 47316;
+                for (int i = 0; i < 20; i++)
+                {
+                    Assert.ThrowsAny<Exception>(() => client.Connect());
+                    await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectAsync());
+                }
+                Assert.InRange(OpenDescriptors() - before, int.MinValue, 9);
             }
             finally
             {

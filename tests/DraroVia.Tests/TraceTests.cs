@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
@@ -68,6 +69,29 @@ namespace DraroVia.Tests
             Assert.Equal(0, data.GetY(1, 1)[0].Real, 6);
             Assert.Equal(0.5, data.GetY(1, 1)[0].Imaginary, 6);
             Assert.Equal(-1, data.GetY(1, 1)[1].Real, 6);
+
+            // A locale that writes a decimal comma reads and writes the same files.
+            var copy = Workbooks.TempPath("d.s1p");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.True(TouchStone.Read(db, out data));
+                Assert.Equal(0.5, data.GetY(1, 1)[0].Imaginary, 6);
+                Assert.True(TouchStone.Write(copy, data));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.True(TouchStone.Read(copy, out data));
+            Assert.Equal(0.5, data.GetY(1, 1)[0].Imaginary, 6);
+
+            // Ports above 9 keep their own entries.
+            var manyPorts = new TouchStone();
+            manyPorts.SetPoints(1);
+            manyPorts.SetPortCount(11);
+            Assert.NotSame(manyPorts.GetY(1, 11), manyPorts.GetY(11, 1));
             Assert.True(TraceCollection.LoadFromTouchStone(db, out var oneport));
             Assert.Equal(SParameterEnum.S11, oneport.Traces.Single().Param);
             Assert.Equal(0.5, oneport.Traces[0].Imag[0], 6);

@@ -143,6 +143,7 @@ namespace DraroVia.Tests
             File.WriteAllText(path, "abc");
             Assert.Equal("90-01-50-98-3c-d2-4f-b0-d6-96-3f-7d-28-e1-7f-72", path.GetFileMD5());
             Assert.Equal(File.GetLastWriteTime(path), FileExtensions.GetFileLastWriteTime(path));
+            Assert.Equal(DateTime.MinValue, FileExtensions.GetFileLastWriteTime(path + ".missing"));
             Assert.Equal("", (path + ".missing").GetFileMD5());
 
             for (int i = 0; i < 100; i++)

@@ -71,7 +71,16 @@ namespace DraroVia.Comm.Tcp
             this._Client.ReceiveBufferSize = this.SocketReceiveBufferSize;
 
             this.RemoteEndpoint = new IPEndPoint(this.RemoteAddress, this.RemotePort);
-            this._Client.Connect(this.RemoteEndpoint);
+            try
+            {
+                this._Client.Connect(this.RemoteEndpoint);
+            }
+            catch (Exception)
+            {
+                this._Client.Close();
+                this._Client = null;
+                throw;
+            }
 
             // The client is closed and released before throwing, so a failed attempt leaves the
             // instance disconnected.
@@ -111,7 +120,16 @@ namespace DraroVia.Comm.Tcp
 
             this.RemoteEndpoint = new IPEndPoint(this.RemoteAddress, this.RemotePort);
 
-            await this._Client.ConnectAsync(this.RemoteEndpoint.Address, this.RemoteEndpoint.Port);
+            try
+            {
+                await this._Client.ConnectAsync(this.RemoteEndpoint.Address, this.RemoteEndpoint.Port);
+            }
+            catch (Exception)
+            {
+                this._Client.Close();
+                this._Client = null;
+                throw;
+            }
             if (this._Client.Connected == false)
             {
                 this._Client.Close();
@@ -382,11 +400,13 @@ namespace DraroVia.Comm.Tcp
         /// <returns></returns>
         public async Task<int> ReadAsync(byte[] data, int offset, int count, TimeSpan timeout)
         {
-            // Set before awaiting and restored in finally once the read completes or fails.
+            // Set before awaiting and restored in finally once the read completes or fails. An
+            // asynchronous stream read ignores the receive timeout, so the read blocks on a pool
+            // thread instead and fails, as Read does, when nothing arrives in time.
             this._Client.Client.ReceiveTimeout = (int)timeout.TotalMilliseconds;
             try
             {
-                return await this.ReadAsync(data, offset, count);
+                return await Task.Run(() => this._Stream.Read(data, offset, count));
             }
             finally
             {

@@ -233,8 +233,9 @@ namespace DraroVia.Comm.Tcp
             // A session reusing an existing key replaces the earlier entry instead of failing.
             ClientDictionary.AddOrUpdate(client.SessionKey, client, (key, se) => client);
             // Clients is rebuilt as a new array snapshot ordered by StartTime, oldest first, so
-            // readers never see the dictionary change under them.
-            Clients = ClientDictionary.ToArray().Select(x => x.Value).OrderBy(x => x.StartTime).ToArray();
+            // readers never see the dictionary change under them. The lock keeps an older
+            // snapshot from replacing a newer one when sessions open and close at once.
+            lock (ClientDictionary) Clients = ClientDictionary.ToArray().Select(x => x.Value).OrderBy(x => x.StartTime).ToArray();
 
 
 
@@ -251,7 +252,7 @@ namespace DraroVia.Comm.Tcp
             // a second close, is ignored.
             if (ClientDictionary.TryRemove(session.SessionKey, out var removed))
             {
-                Clients = ClientDictionary.ToArray().Select(x => x.Value).OrderBy(x => x.StartTime).ToArray();
+                lock (ClientDictionary) Clients = ClientDictionary.ToArray().Select(x => x.Value).OrderBy(x => x.StartTime).ToArray();
 
                 ClientDisconnectedEvent?.Invoke(this, new TcpClientSessionDisconnectedEventArgs(removed));
                 if (Dispatcher != null) await Dispatcher.OnSessionClosed(removed);
