@@ -934,7 +934,7 @@ namespace DraroVia.Device
             }
             else
             {
-                commands.Add($":DISPlay:WINDow{chID}:TITLe:DATA '{channel.Description.Replace("'", "''")}'");
+                commands.Add($":DISPlay:WINDow{chID}:TITLe:DATA '{EscapeScpiString(channel.Description)}'");
                 commands.Add($":DISPlay:WINDow{chID}:TITLe:STATe ON");
             }
             commands.Add($":INITiate{chID}:CONTinuous ON");

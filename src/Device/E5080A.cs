@@ -715,12 +715,6 @@ namespace DraroVia.Device
             }
         }
 
-        protected static string EscapeScpiString(string value)
-        {
-            // A SCPI single-quoted string escapes a quote by doubling it. Null stays null.
-            return value?.Replace("'", "''");
-        }
-
         // The implementation of all public virtual functions should not depend on any other
         // public virtual function
         protected override bool _UpdateParameters()

@@ -506,6 +506,12 @@ namespace DraroVia.Device
     {
       return true;
     }
+
+    protected static string EscapeScpiString(string value)
+    {
+      // A SCPI single-quoted string escapes a quote by doubling it. Null stays null.
+      return value?.Replace("'", "''");
+    }
     #endregion
   }
 }

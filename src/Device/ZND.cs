@@ -661,7 +661,7 @@ namespace DraroVia.Device
             }
             else
             {
-                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:DATA '{1}'", cid, channel.Description.Replace("'", "''")));
+                cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:DATA '{1}'", cid, EscapeScpiString(channel.Description)));
                 cmds.Add(string.Format(":DISPlay:WINDow{0}:TITLe:STATe ON", cid));
             }
             cmds.Add(string.Format(":INITiate{0}:CONTinuous ON", cid));
